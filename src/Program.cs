@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Net.Sockets;
 using System.Threading;
 
 namespace neovim_wsl
@@ -102,9 +103,21 @@ namespace neovim_wsl
             {
                 // execute neovim
                 nvim_serv.Start();
-                // Gives the headless server time to open its listen address before the client
-                // tries to connect; if the client starts first it has nothing to attach to.
-                Thread.Sleep(500);
+                // Waits until the headless server accepts connections on its listen address, however
+                // long it takes to start; if the client starts first it has nothing to attach to.
+                string[] listen = LISTEN.Split(':');
+                while (!is_exit_svr)
+                {
+                    try
+                    {
+                        new TcpClient(listen[0], int.Parse(listen[1])).Dispose();
+                        break;
+                    }
+                    catch (SocketException)
+                    {
+                        Thread.Sleep(100);
+                    }
+                }
                 nvim_cli.Start();
             }
             catch (Exception)
