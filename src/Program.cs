@@ -120,9 +120,10 @@ namespace neovim_wsl
                 }
                 nvim_cli.Start();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // a process failed to start: leave the wait loop
+                // a process failed to start: say why and leave the wait loop
+                Console.Error.WriteLine(ex.Message);
                 is_exit_cli = true;
             }
 
