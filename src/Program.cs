@@ -103,8 +103,9 @@ namespace neovim_wsl
             {
                 // execute neovim
                 nvim_serv.Start();
-                // Waits until the headless server accepts connections on its listen address, however
-                // long it takes to start; if the client starts first it has nothing to attach to.
+                // Waits until the headless server accepts connections on its listen address,
+                // however long it takes to start; if the client starts first it has nothing to
+                // attach to.
                 string[] listen = LISTEN.Split(':');
                 while (!is_exit_svr)
                 {
