@@ -52,16 +52,16 @@ namespace neovim_wsl
             // switch neovim with python venv
             if ((args != null) && (args.Length > 0))
             {
-                int nn;
+                int option_number;
                 // An argument that is not a number, or any number other than 1 or 2, keeps the
                 // plain option with no virtual environment.
-                if (int.TryParse(args[0], out nn))
+                if (int.TryParse(args[0], out option_number))
                 {
-                    if (nn == 1)
+                    if (option_number == 1)
                     {
                         bash_option = BASH_OPTION1; // python2 venv
                     }
-                    else if (nn == 2)
+                    else if (option_number == 2)
                     {
                         bash_option = BASH_OPTION2; // python3 venv
                     }
